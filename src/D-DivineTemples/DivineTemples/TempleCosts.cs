@@ -6,6 +6,10 @@ using UnityEngine;
 
 namespace DivineTemples
 {
+    internal enum Currency { Gold, PyreHealth }
+
+    internal enum CurrencySetting { Random, Gold, PyreHealth }
+
     internal readonly struct TempleCost { internal TempleCost(Currency currency, int amount) { Currency = currency; Amount = amount; } internal Currency Currency { get; } internal int Amount { get; } }
 
     internal static class TempleCosts
