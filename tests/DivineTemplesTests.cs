@@ -10,7 +10,8 @@ public class DivineTemplesTests
 
     private static Host Boot()
     {
-        File.Delete(Path.Combine(AppContext.BaseDirectory, "BepInEx/config/ValviVio.DivineTemples.cfg"));
+        string config = Path.Combine(AppContext.BaseDirectory, "BepInEx");
+        if (Directory.Exists(config)) Directory.Delete(config, true);
         return Host.SetUp();
     }
 
