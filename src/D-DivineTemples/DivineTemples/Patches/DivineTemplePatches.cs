@@ -73,7 +73,7 @@ namespace DivineTemples.Patches
         [HarmonyPatch(typeof(StoryChoiceItem), nameof(StoryChoiceItem.Set)), HarmonyPostfix]
         private static void PriceChoice(StoryChoiceItem __instance, TMP_Text ___label, Button ___button)
         {
-            if (!TempleCosts.Visiting || TempleCosts.CostOf(__instance) is not TempleCost cost) return;
+            if (TempleCosts.CostOf(__instance) is not TempleCost cost) return;
 
             ___label.text += $" ({TempleCosts.Describe(cost, ___label)})";
             ___button.interactable = TempleCosts.CanPay(cost);
