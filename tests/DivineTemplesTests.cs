@@ -96,6 +96,7 @@ public class DivineTemplesTests
     [Fact]
     public void EditingTheConfigMovesTheDrawnTemples()
     {
+        Host.StartRun(2, 300, 60);
         Host.StartRun(1, 300, 60);
         Edit("OffsetY", "-40");
         Host.Wait(1);

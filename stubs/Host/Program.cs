@@ -66,6 +66,7 @@ public class Host
     public void StartRun(int seed, int gold, int towerHP)
     {
         this.Save.StartRun(seed, gold, towerHP);
+        this.Rings.ForEach(ring => GameObject.Destroy(ring.gameObject));
         this.Rings.Clear();
         for (int ring = 0; ring < 8; ring++)
         {

@@ -1,7 +1,6 @@
 // Stand-in for Trainworks Reloaded: plug-ins' JSON read into the registers of a SimpleInjector container.
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using BepInEx.Logging;
 using Microsoft.Extensions.Configuration;
 using SimpleInjector;
 using TrainworksReloaded.Base.Extensions;
@@ -48,7 +47,6 @@ namespace TrainworksReloaded.Core
 
     public static class Railend
     {
-        private static readonly ManualLogSource Logger = new("TrainworksReloaded");
         private static readonly List<Action<Container>> preActions = new(), postActions = new();
         private static Container container;
 
@@ -87,7 +85,6 @@ namespace TrainworksReloaded.Core
                 foreach (IConfigurationSection sprite in config.GetSection("sprites").GetChildren())
                 {
                     string path = Path.Combine(folder, sprite["path"]);
-                    if (!File.Exists(path)) { Logger.LogWarning($"No file {path} for sprite {sprite["id"]}; skipped."); continue; }
                     sprites.Add(guid.GetId("Sprite", sprite["id"]), new Sprite { name = sprite["id"], texture = new Texture2D { name = Path.GetFileName(path) } });
                 }
             }

@@ -12,7 +12,11 @@ namespace UnityEngine
 
         public virtual string name { get; set; }
 
-        public static implicit operator bool(Object o) => o is not null;
+        internal bool destroyed;
+
+        public static implicit operator bool(Object o) => o is not null && !(o is Component c ? c.gameObject : o).destroyed;
+
+        public static void Destroy(Object o) { foreach (Transform t in ((GameObject)o).transform.Tree()) t.gameObject.destroyed = true; }
 
         public static T FindObjectOfType<T>() where T : Object => All.OfType<T>().FirstOrDefault();
 
@@ -64,7 +68,7 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
-        public Transform transform => this.gameObject.transform;
+        public Transform transform => this ? this.gameObject.transform : throw new NullReferenceException();
         public override string name { get => this.gameObject.name; set => this.gameObject.name = value; }
 
         public T GetComponent<T>() => this.gameObject.GetComponent<T>();

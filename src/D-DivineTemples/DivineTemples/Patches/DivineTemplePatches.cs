@@ -35,6 +35,7 @@ namespace DivineTemples.Patches
 
         public static void RepositionTemples()
         {
+            drawn.RemoveAll(temple => !temple);
             foreach (MapNodeUI temple in drawn) temple.transform.localPosition = Offset;
             Plugin.Logger.LogInfo($"Moved {drawn.Count} Divine Temples to ({OffsetX.Value}, {OffsetY.Value}).");
         }
@@ -67,6 +68,7 @@ namespace DivineTemples.Patches
             TempleIcon.SetUp(DivineTempleNodeData.Node);
             temple.Set(DivineTempleNodeData.Node, new RewardState.Location { Distance = distance });
             TempleIcon.SetUpDrawn(temple);
+            drawn.RemoveAll(temple => !temple);
             drawn.Add(temple);
         }
 
