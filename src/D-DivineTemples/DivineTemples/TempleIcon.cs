@@ -24,10 +24,10 @@ namespace DivineTemples
             if (icon == null) { Plugin.Logger.LogWarning("The Divine Temple has no map icon prefab; its art keeps the FX of the node it was copied from."); return; }
 
             RestoreAnimators(icon);
-            Material createMaterial = EnabledMaterialOf(icon.transform);
-            if (createMaterial == null) { Plugin.Logger.LogWarning("No enabled icon material on the Divine Temple prefab; its hover glow keeps the shape it was copied from."); return; }
+            Material material = EnabledMaterialOf(icon.transform);
+            if (material == null) { Plugin.Logger.LogWarning("No enabled icon material on the Divine Temple prefab; its hover glow keeps the shape it was copied from."); return; }
 
-            ApplyFxMasks(createMaterial);
+            ApplyFxMasks(material);
         }
 
         internal static void SetUpDrawn(MapNodeUI node)
